@@ -289,7 +289,7 @@ Console.WriteLine(
 				var interpretation =
 				    await venomAi.InterpretAsync(
 				        spokenText,
-						chatModeEnabled: Volatile.Read(ref chatModeEnabled) == 1);
+						conversationMode: Volatile.Read(ref chatModeEnabled) == 1);
 
 				interpretationTimer.Stop();
 
@@ -415,7 +415,7 @@ if (IsRouteDistanceQuestion(spokenText))
 				            relevantMemories,
 				            memoryService.UserName,
 				            aiName,
-							chatModeEnabled: Volatile.Read(ref chatModeEnabled) == 1);
+							retainContext: Volatile.Read(ref chatModeEnabled) == 1);
 
 				    conversationTimer.Stop();
 
