@@ -664,7 +664,7 @@ if (IsRouteDistanceQuestion(spokenText))
                         ? "Which commodity should I check? For example, ask where to buy or sell palladium."
                         : await edcasOutfitting.FindCommodityAsync(
                             recordedCommodity,
-                            asksForSelling,
+                            !asksForSelling,
                             locationMemory.CurrentLocation,
                             AnnounceWebHubAsync));
                     Console.WriteLine($"VENOM: {response}");
