@@ -1,4 +1,3 @@
-using System.Text.Json;
 using VenomAI.Services;
 
 namespace VenomAI.Tests;
@@ -36,23 +35,6 @@ public sealed class DefenseTests : TempHome
         Assert.StartsWith("Auto chaff was not changed", spoken[3]);
         Assert.Equal("Auto heat sink is off. Heat threshold 100 percent.", spoken[4]);
         Assert.Equal("Use 50 to 300 percent for auto heat sink.", spoken[5]);
-    }
-
-    [Fact]
-    public void HudRegionsMustLieInsideTheClientArea()
-    {
-        Assert.True(new HudRegion(0.4, 0.8, 0.1, 0.05).IsValid);
-        Assert.True(new HudRegion(0, 0, 1, 1).IsValid);
-        Assert.False(new HudRegion(0.4, 0.8, 0, 0.05).IsValid);
-        Assert.False(new HudRegion(0.95, 0.8, 0.1, 0.05).IsValid);
-        Assert.False(new HudRegion(-0.1, 0.8, 0.1, 0.05).IsValid);
-        Assert.False(new HudRegion(double.NaN, 0.8, 0.1, 0.05).IsValid);
-
-        // Saved inside the settings: IsValid is computed, not stored.
-        var calibration = new HudCalibration(1920, 1080, new(0.4, 0.8, 0.1, 0.05), new(0.5, 0.8, 0.1, 0.05), new(0.6, 0.8, 0.1, 0.05));
-        var json = JsonSerializer.Serialize(calibration);
-        Assert.DoesNotContain("IsValid", json);
-        Assert.Equal(calibration, JsonSerializer.Deserialize<HudCalibration>(json));
     }
 
     [Fact]

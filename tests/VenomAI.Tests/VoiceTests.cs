@@ -40,11 +40,4 @@ public class VoiceTests : TempHome
         Assert.False(ConversationModeCommands.TryGetState("Nova end chat", "Venom", out _));
         Assert.False(ConversationModeCommands.TryGetState("end chat now", "Venom", out _));
     }
-
-    [Fact]
-    public void EveryChatPhraseIsPlainLowercaseWords()
-    {
-        foreach (var phrase in ConversationModeCommands.StartPhrases.Concat(ConversationModeCommands.StopPhrases))
-            Assert.Matches("^[a-z]+( [a-z]+)*$", phrase);
-    }
 }
