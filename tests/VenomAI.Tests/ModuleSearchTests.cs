@@ -1,3 +1,4 @@
+using VenomAI.Elite;
 using VenomAI.Services;
 
 namespace VenomAI.Tests;
@@ -10,6 +11,9 @@ public class ModuleSearchTests : TempHome
         Assert.True(ModuleSearchQuery.TryParse("Where can I buy a 5A power distributor?", out var query));
         Assert.Equal(new ModuleSearchQuery("int_powerdistributor", "Power Distributor", 5, 5, "A"), query);
         Assert.Equal("int_powerdistributor_size5_class5", query.ToSymbol());
+        // The symbol asked for is the module the catalogue names, not another core module.
+        Assert.True(ModuleSearchQuery.TryParse("find a 5A power plant", out query));
+        Assert.Equal("5A Power Plant", EliteModuleCatalogue.DisplayName(query.ToSymbol(), ""));
 
         Assert.True(ModuleSearchQuery.TryParse("find a class 3 shield booster rated B", out query));
         Assert.Equal(("hpt_shieldbooster", 3, 4, "B"), (query.SymbolPrefix, query.Size, query.Class, query.Rating));
