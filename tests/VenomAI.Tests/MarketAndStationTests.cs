@@ -65,7 +65,7 @@ public sealed class MarketAndStationTests : TempHome
         string? module = stations.FindRecordedModuleSources(query, here);
         Assert.Contains("Near Dock in Near, 5.0 light-years away", module);
         Assert.Contains("1,500,000", module);
-        Assert.True(ModuleSearchQuery.TryParse("where can I buy 5A thrusters", out query));
+        Assert.True(ModuleSearchQuery.TryParse("where can I buy a 5A power plant", out query));
         Assert.Null(stations.FindRecordedModuleSources(query, here));
 
         string? trader = stations.FindRecordedEngineeringService("Where's the nearest material trader?", here);
