@@ -22,7 +22,9 @@ public sealed class VenomRuntime
     public async Task RunAsync(
         CancellationToken applicationToken,
         Func<float>? wakeWordConfidenceProvider = null,
-        DefenseAutomationService? defenseAutomation = null)
+        DefenseAutomationService? defenseAutomation = null,
+        EliteLocationMemoryService? sharedLocationMemory = null,
+        VenomMemoryService? sharedMemoryService = null)
     {
         Console.WriteLine();
         Console.WriteLine("ELITE CONTROL BINDINGS");
@@ -75,7 +77,7 @@ public sealed class VenomRuntime
             "Cargo snapshot: " +
             (File.Exists(cargoPath) ? "found" : "not found"));
 
-        var locationMemory = new EliteLocationMemoryService(elite);
+        var locationMemory = sharedLocationMemory ?? new EliteLocationMemoryService(elite);
         var input = new EliteInputService(bindings);
         var actions = new EliteActionService(elite, input);
         var venomAi = new VenomAiService();
@@ -91,7 +93,7 @@ public sealed class VenomRuntime
         var engineeringLookup = new EngineeringLookupService();
         try
         {
-        var memoryService = new VenomMemoryService();
+        var memoryService = sharedMemoryService ?? new VenomMemoryService();
         var aiName = memoryService.AiName;
         var speechOutput = new SpeechOutputService();
         try
@@ -113,7 +115,10 @@ public sealed class VenomRuntime
         using CancellationTokenSource voiceCommandCts =
             CancellationTokenSource.CreateLinkedTokenSource(applicationToken);
 
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => voiceCommandCts.Cancel();
+        EventHandler cancelOnExit = (_, _) => voiceCommandCts.Cancel();
+        AppDomain.CurrentDomain.ProcessExit += cancelOnExit;
+        try
+        {
 
         Console.WriteLine($"VENOM: Waiting for the wake word '{aiName}'.");
 
@@ -1113,6 +1118,12 @@ if (IsRouteDistanceQuestion(spokenText))
         catch (OperationCanceledException)
         {
             // Expected during application shutdown.
+        }
+        }
+        finally
+        {
+            // Removed before the token source is disposed, so exiting later cancels nothing.
+            AppDomain.CurrentDomain.ProcessExit -= cancelOnExit;
         }
         }
         finally
