@@ -318,7 +318,7 @@ public partial class MainWindow : Window
         {
             // A getter is passed rather than the current value, so slider changes reach the
             // running runtime without a restart.
-            await new VenomRuntime().RunAsync(token, () => _settings.WakeWordConfidenceThreshold, _defenseAutomation);
+            await new VenomRuntime().RunAsync(token, () => _settings.WakeWordConfidenceThreshold, _defenseAutomation, _locationMemory, _memoryService);
         }
         catch (OperationCanceledException)
         {
@@ -754,7 +754,9 @@ public partial class MainWindow : Window
         await StopRuntimeAsync();
         _defenseAutomation.Dispose();
         UiLogWriter.MessageWritten -= OnLogMessage;
-        Close();
+        // Queued, because StopRuntimeAsync can finish without yielding and WPF refuses Close
+        // while the window is still closing.
+        _ = Dispatcher.BeginInvoke(Close);
     }
     /// <summary>
     /// null shows as a dash. Values are rounded to whole percent, so 42.6 shows as "43%".
