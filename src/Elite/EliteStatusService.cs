@@ -545,6 +545,9 @@ public class EliteStatusService
                     if (eventName is not ("Location" or "FSDJump" or "CarrierJump" or "Docked" or "Undocked"))
                         continue;
 
+                    // Undocked carries no StarSystem; it only leaves the station.
+                    if (eventName == "Undocked") { if (latest is not null) latest = latest with { StationName = null! }; continue; }
+
                     var system = ReadString(root, "StarSystem");
                     if (string.IsNullOrWhiteSpace(system)) continue;
 

@@ -24,7 +24,12 @@ public class LocationTests : TempHome
         Assert.Equal("You've visited 3 recorded star systems. The most recent include Alpha, Sol, Beta.", memory.DescribeVisitedSystems());
         Assert.True(memory.SetHomeToCurrent());
 
-        File.AppendAllLines(today, [Line("Undocked", "Beta", 3, """, "StationName":"Ray Port" """), Line("FSDJump", "Gamma", 4)]);
+        // The game's Undocked event names the station but not the system.
+        File.AppendAllLines(today, ["""{ "timestamp":"2026-12-14T12:05:00Z", "event":"Undocked", "StationName":"Ray Port", "StationType":"Coriolis", "MarketID":1 }"""]);
+        memory.Refresh();
+        Assert.Equal(("Beta", null), (memory.CurrentLocation!.SystemName, memory.CurrentLocation.StationName));
+
+        File.AppendAllLines(today, [Line("FSDJump", "Gamma", 4)]);
         memory.Refresh();
         Assert.Equal(("Gamma", null), (memory.CurrentLocation!.SystemName, memory.CurrentLocation.StationName));
         Assert.EndsWith("Alpha, Sol, Beta, Gamma.", memory.DescribeVisitedSystems());
