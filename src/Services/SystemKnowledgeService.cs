@@ -146,6 +146,11 @@ public sealed class SystemKnowledgeService
                 return null;
             }
 
+            // GalaxyDataService answers these, so the summary leaves them to it.
+            if (ContainsAny(text, "station", "bounty", "commodity", "commodities", "market", "trade", "buy", "purchase", "sell", "deliver",
+                    "nearby system", "nearest system", "nearby star system", "nearest star system"))
+                return null;
+
             int observationCount = record.Observations.Count;
             int scanCount = scans.Count;
             int? bodyCount2 = ReadBodyCount(record);

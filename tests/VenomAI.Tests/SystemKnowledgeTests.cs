@@ -29,6 +29,8 @@ public class SystemKnowledgeTests : TempHome
             "From your locally recorded scans of Sol: Earth (Earthlike body, 500.2 light-seconds from arrival); Mars (High metal content body, landable, 700 light-seconds from arrival). Elite reports 4 bodies in the system; I have detailed scan data for 3 of them.",
             knowledge.TryAnswer("Which planets are in this system?", here));
         Assert.Equal("Your recorded scan data for Sol shows a scoopable G: Sol.", knowledge.TryAnswer("Is there a scoopable star here?", here));
+        // Stations, bounties, markets and nearby systems are left to the galaxy lookups.
+        Assert.Null(knowledge.TryAnswer("What stations are in this system?", here));
         Assert.Null(knowledge.TryAnswer("What bodies are in Achenar?", new EliteLocation("Achenar", null!, null!, 164098653)));
     }
 
