@@ -22,7 +22,7 @@ public class ModuleSearchTests : TempHome
         Assert.True(ModuleSearchQuery.TryParse("nearest fsd interdictor", out query));
         Assert.Equal("int_fsdinterdictor", query.SymbolPrefix);
         Assert.True(ModuleSearchQuery.TryParse("a 2E fragment cannon", out query));
-        Assert.Equal("hpt_fragmentcannon", query.SymbolPrefix);
+        Assert.Equal("hpt_slugshot", query.SymbolPrefix);
 
         Assert.False(ModuleSearchQuery.TryParse("find me a sandwich", out _));
     }
