@@ -276,7 +276,7 @@ public sealed class DefenseAutomationService : IDisposable
     /// </summary>
     private static string? ShipKey(EliteShipIdentity? identity)
         => identity?.ShipId is { } id ? $"ship-id:{id.ToString(CultureInfo.InvariantCulture)}" : identity is null ? null : $"ship:{(identity.Symbol ?? "unknown").ToLowerInvariant()}";
-    private static string ShipLabel(EliteShipIdentity? identity) => identity is null ? "your new ship" : (string.IsNullOrWhiteSpace(identity.Name) ? null : identity.Name) ?? identity.LocalisedModel ?? identity.Symbol;
+    private static string ShipLabel(EliteShipIdentity? identity) => identity is null ? "your new ship" : ShipBriefingService.CleanName(identity.Name) ?? identity.LocalisedModel ?? identity.Symbol;
     private void Pause(string status)
     {
         bool changed;

@@ -97,7 +97,7 @@ namespace VenomAI.Services
         /// Returns null for null, empty or whitespace-only input. Otherwise it trims and collapses
         /// inner whitespace runs, so "  Star   Runner " becomes "Star Runner".
         /// </summary>
-        static string? CleanName(string? value)
+        internal static string? CleanName(string? value)
         {
             return string.IsNullOrWhiteSpace(value)
                 ? null
