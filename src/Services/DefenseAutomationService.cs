@@ -346,8 +346,9 @@ public sealed class DefenseAutomationService : IDisposable
     private static int? SpokenPercentage(string text)
     {
         // Takes 1 to 4 digits, but not part of a decimal such as 12.5 or a number followed by
-        // "point". Four digits cannot overflow int.
-        var digits = Regex.Match(text, @"(?<![\d.])\b(\d{1,4})(?![\d.]|\s*point\b)", RegexOptions.IgnoreCase);
+        // "point"; a sentence-ending period after the number is allowed. Four digits cannot
+        // overflow int.
+        var digits = Regex.Match(text, @"(?<![\d.])\b(\d{1,4})(?!\d|\.\d|\s*point\b)", RegexOptions.IgnoreCase);
         if (digits.Success) return int.Parse(digits.Groups[1].Value, CultureInfo.InvariantCulture);
         // Number words count only when followed by percent, %, punctuation or the end of the text.
         var spoken = Regex.Match(text.ToLowerInvariant(), @"\b(?:(?:zero|one|two|three|four|five|six|seven|eight|nine|ten|eleven|twelve|thirteen|fourteen|fifteen|sixteen|seventeen|eighteen|nineteen|twenty|thirty|forty|fifty|sixty|seventy|eighty|ninety|hundred)(?:[ -]+(?:and[ -]+)?)?)+(?=\s*(?:percent|%|$|[.,!?]))");

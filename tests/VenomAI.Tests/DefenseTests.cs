@@ -26,10 +26,13 @@ public sealed class DefenseTests : TempHome
         defenses.HandleVoiceCommand("set auto heat sink to 40 percent");
         Assert.Equal(100, settings.AutoHeatSinkThreshold);
         Assert.False(defenses.Snapshot.HeatSinkOn);
+        // A recogniser often ends the sentence with a period after the number.
+        defenses.HandleVoiceCommand("set auto shields to 45.");
+        Assert.Equal(45, settings.AutoShieldThreshold);
 
         await pump.DisposeAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(raised, spoken);
-        Assert.Equal(6, spoken.Count);
+        Assert.Equal(7, spoken.Count);
         Assert.StartsWith("Auto shields threshold set to 30", spoken[0]);
         Assert.StartsWith("Auto shields on.", spoken[1]);
         Assert.StartsWith("Auto chaff was not changed", spoken[3]);
