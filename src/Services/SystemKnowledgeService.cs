@@ -86,9 +86,12 @@ public sealed class SystemKnowledgeService
             // Lowercased once here. ContainsAny matches ordinally, so every search term must
             // itself be lowercase.
             string text = question.ToLowerInvariant();
+            // A body scanned more than once counts once, with its latest scan.
             var scans = record.Observations
                 .Where(item => item.Event.Equals("Scan", StringComparison.OrdinalIgnoreCase))
                 .Select(item => item.Data)
+                .GroupBy(scan => ReadText(scan, "BodyName") ?? scan.GetRawText())
+                .Select(group => group.Last())
                 .ToList();
 
             // Checked before the body keywords, so "scoopable planet" gets the scoopable answer.
@@ -128,8 +131,7 @@ public sealed class SystemKnowledgeService
 
                 if (bodies.Count > 0)
                 {
-                    // At most ten bodies are listed, but the counts below use every Scan
-                    // observation.
+                    // At most ten bodies are listed, but the counts below use every scanned body.
                     string list = string.Join("; ", bodies.Take(10).Select(DescribeBody));
                     int? bodyCount = ReadBodyCount(record);
                     string more = bodyCount is int total

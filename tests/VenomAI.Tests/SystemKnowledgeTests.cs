@@ -19,6 +19,8 @@ public class SystemKnowledgeTests : TempHome
             Jump,
             """{ "timestamp":"2026-12-14T12:00:10Z", "event":"FSSDiscoveryScan", "Progress":0.5, "BodyCount":4, "NonBodyCount":0, "SystemName":"Sol", "SystemAddress":10477373803 }""",
             Star,
+            // Earth is scanned twice, first on arrival and then in detail.
+            Earth.Replace("12:01:00", "12:00:30").Replace("Detailed", "AutoScan"),
             $$"""{ "timestamp":"2026-12-14T12:02:00Z", "event":"Scan", "ScanType":"Detailed", "BodyName":"Mars", "BodyID":4, {{Sol}}, "DistanceFromArrivalLS":700, "PlanetClass":"High metal content body", "Landable":true }""",
             Earth]);
         var elite = new EliteStatusService();
