@@ -253,7 +253,8 @@ public sealed class VenomMemoryService
             }
             else
             {
-                if (string.IsNullOrWhiteSpace(target))
+                // A target of only quotes, periods or semicolons normalizes to nothing.
+                if (string.IsNullOrWhiteSpace(target) || string.IsNullOrWhiteSpace(Normalize(target)))
                 {
                     return 0;
                 }

@@ -36,6 +36,7 @@ public class MemoryTests : TempHome
         memory.Add(["Likes trading gold", "Owns a Python"]);
 
         Assert.Equal(0, memory.Forget(" "));
+        Assert.Equal(0, memory.Forget("\"..\""));
         Assert.Equal(1, memory.Forget("gold"));
         Assert.Throws<ArgumentException>(() => memory.SetAiName("Star Fox"));
         Assert.Equal("Nova", memory.AiName);
