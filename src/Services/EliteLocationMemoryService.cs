@@ -11,6 +11,8 @@ public sealed class EliteLocationMemoryService
     private readonly string _path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VenomAI", "navigation.json");
     private readonly object _gate = new();
     private LocationMemory _memory;
+    // Set when the saved file exists but couldn't be read, so this session doesn't replace it.
+    private bool _savedFileUnread;
 
     public EliteLocationMemoryService(EliteStatusService status)
     {
@@ -81,17 +83,18 @@ public sealed class EliteLocationMemoryService
     {
         // A missing file or a JSON null both yield empty memory.
         try { return File.Exists(_path) ? JsonSerializer.Deserialize<LocationMemory>(File.ReadAllText(_path)) ?? new() : new(); }
-        catch (Exception ex) when (ex is IOException or JsonException) { Console.WriteLine($"VENOM: Couldn't read saved navigation memory: {ex.Message}"); }
+        catch (Exception ex) when (ex is IOException or JsonException) { _savedFileUnread = ex is IOException; Console.WriteLine($"VENOM: Couldn't read saved navigation memory: {ex.Message}"); }
         return new();
     }
 
     private void Save()
     {
+        if (_savedFileUnread) return;
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
             var temp = _path + ".tmp";
-            File.WriteAllText(temp, JsonSerializer.Serialize(_memory, new JsonSerializerOptions { WriteIndented = true }));
+            lock (_gate) File.WriteAllText(temp, JsonSerializer.Serialize(_memory, new JsonSerializerOptions { WriteIndented = true }));
             // Writing to a temporary file first and then replacing the target means an interrupted
             // write leaves the previous file intact.
             File.Move(temp, _path, true);

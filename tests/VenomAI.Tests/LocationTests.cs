@@ -47,4 +47,14 @@ public class LocationTests : TempHome
         Assert.Null(memory.HomeSystem);
         Assert.Equal("I haven't found any recorded star-system visits in your Elite journal yet.", memory.DescribeVisitedSystems());
     }
+
+    [Fact]
+    public void AnUnreadableSavedFileIsNotOverwritten()
+    {
+        new EliteLocationMemoryService(new EliteStatusService()).SetHomeSystem("Sol");
+        using (new FileStream(Path.Combine(DataFolder, "navigation.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Null(new EliteLocationMemoryService(new EliteStatusService()).HomeSystem);
+
+        Assert.Equal("Sol", new EliteLocationMemoryService(new EliteStatusService()).HomeSystem);
+    }
 }
