@@ -221,6 +221,7 @@ public partial class MainWindow : Window
                 // With no status, every field shows a dash and the bars read zero.
                 SetValueText("—", "—", "—", "—", "—", "—", "—");
                 SystemsBar.Value = EnginesBar.Value = WeaponsBar.Value = 0;
+                SystemsValue.Text = EnginesValue.Text = WeaponsValue.Text = "— pips";
                 PipsText.Text = "SYS  —     ENG  —     WEP  —";
                 WarningsText.Text = "No ship telemetry available. Elite: Dangerous may not be running yet.";
                 CreditsText.Text = "Credits —";
@@ -355,7 +356,8 @@ public partial class MainWindow : Window
         {
             try { await _runtimeTask; } catch (OperationCanceledException) { }
         }
-        _runtimeCts.Dispose();
+        // A second stop that awaited the same task finds the fields already cleared.
+        _runtimeCts?.Dispose();
         _runtimeCts = null;
         _runtimeTask = null;
     }
