@@ -1212,7 +1212,7 @@ if (IsRouteDistanceQuestion(spokenText))
 
             cleaned = Regex.Replace(
                 cleaned,
-                $@"\(?\s*{escaped}(?:,\s*\d{{4}})?\s*\)?",
+                $@"\(?\s*\b{escaped}\b(?:,\s*\d{{4}})?\s*\)?",
                 " ",
                 RegexOptions.IgnoreCase);
 
@@ -1330,7 +1330,9 @@ if (IsRouteDistanceQuestion(spokenText))
                     "",
                     RegexOptions.IgnoreCase);
 
-                return string.IsNullOrWhiteSpace(explicitSystem)
+                // "my destination" or "jumps left" mean the plotted route, not a named system.
+                return string.IsNullOrWhiteSpace(explicitSystem) ||
+                       Regex.IsMatch(explicitSystem, @"\b(?:destination|route|left|remain(?:ing)?)\b", RegexOptions.IgnoreCase)
                     ? null
                     : NormaliseSystemName(explicitSystem);
             }
