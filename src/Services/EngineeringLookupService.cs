@@ -2,6 +2,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
 using System.Text;
+using System.Text.RegularExpressions;
 using VenomAI.Elite;
 namespace VenomAI.Services;
 /// <summary>
@@ -43,8 +44,9 @@ public sealed class EngineeringLookupService:IDisposable
     return $"{named.Name} works at {named.Base} in {named.System}. Their specialties include {named.Specialties}.";
    string? requestedWork=GetRequestedWork(lower);
    // A named engineer narrows the list to that one entry. A module filter can then rule them out,
-   // leaving it empty.
-   var matching=Engineers.Where(engineer=>named==null||engineer.Name==named.Name).Where(engineer=>requestedWork==null||engineer.Specialties.Contains(requestedWork,StringComparison.OrdinalIgnoreCase)).ToArray();
+   // leaving it empty. The module must not be the start of another module's name, so Frame Shift
+   // Drive doesn't match Frame Shift Drive Interdictors, nor shield match shield boosters.
+   var matching=Engineers.Where(engineer=>named==null||engineer.Name==named.Name).Where(engineer=>requestedWork==null||Regex.IsMatch(engineer.Specialties,Regex.Escape(requestedWork)+@"(?!s?\s+(?:interdictor|booster))",RegexOptions.IgnoreCase)).ToArray();
    if(matching.Length==0) return "I couldn't match that module to a specific engineer. Tell me the module or modification type, such as Frame Shift Drive, thrusters, shields, or power distributor.";
    // The announcement is made only once an external request is certain, not for answers given from
    // the local table.
