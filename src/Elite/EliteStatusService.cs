@@ -739,10 +739,11 @@ public class EliteStatusService
 
     private static bool IsScoopable(string? starClass)
     {
-        // Only the first non-blank character of the class is checked, case-insensitively; for
-        // example, a class starting with 'k' counts as K.
+        // The first non-blank character of the class is checked, case-insensitively, and must
+        // stand alone or before '_': "k" and "M_RedGiant" count, "AeBe" and "MS" do not.
         return !string.IsNullOrWhiteSpace(starClass) &&
-               "OBAFGKM".Contains(char.ToUpperInvariant(starClass.Trim()[0]));
+               "OBAFGKM".Contains(char.ToUpperInvariant(starClass.Trim()[0])) &&
+               (starClass.Trim().Length == 1 || starClass.Trim()[1] == '_');
     }
 
     private static int? ReadInteger(JsonElement element, string propertyName)

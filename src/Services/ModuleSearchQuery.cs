@@ -49,8 +49,9 @@ public sealed record ModuleSearchQuery(string? SymbolPrefix, string? DisplayName
         var prefix=SymbolPrefix!.Substring(SymbolPrefix.IndexOf('_')+1).Replace("_"," ");
         if(!(normalized.Contains(DisplayName!.ToLowerInvariant(),StringComparison.Ordinal)||normalized.Contains(prefix,StringComparison.Ordinal)||normalized.Contains(SymbolPrefix,StringComparison.Ordinal)))return false;
         // Size may appear as "size 5", as "5a", or through the class form.
-        if(Size is int size&&!Regex.IsMatch(normalized,$@"size\s*{size}\b|\b{size}\s*[a-e]\b|class\s*{Class}\b",RegexOptions.IgnoreCase))return false;
-        if(Class is int cls&&!Regex.IsMatch(normalized,$@"class\s*{cls}\b|size\s*{Size}\s*class\s*{cls}\b|\b{Size}\s*{Rating}\b",RegexOptions.IgnoreCase))return false;
+        // The forms that name the other part are left out when that part wasn't asked for.
+        if(Size is int size&&!Regex.IsMatch(normalized,$@"size\s*{size}\b|\b{size}\s*[a-e]\b"+(Class is null?"":$@"|class\s*{Class}\b"),RegexOptions.IgnoreCase))return false;
+        if(Class is int cls&&!Regex.IsMatch(normalized,$@"class\s*{cls}\b|size\s*{Size}\s*class\s*{cls}\b"+(Size is null?"":$@"|\b{Size}\s*{Rating}\b"),RegexOptions.IgnoreCase))return false;
         return true;
     }
 }
