@@ -741,9 +741,9 @@ public class EliteStatusService
     {
         // The first non-blank character of the class is checked, case-insensitively, and must
         // stand alone or before '_': "k" and "M_RedGiant" count, "AeBe" and "MS" do not.
-        return !string.IsNullOrWhiteSpace(starClass) &&
-               "OBAFGKM".Contains(char.ToUpperInvariant(starClass.Trim()[0])) &&
-               (starClass.Trim().Length == 1 || starClass.Trim()[1] == '_');
+        return starClass?.Trim() is { Length: > 0 } type &&
+               "OBAFGKM".Contains(char.ToUpperInvariant(type[0])) &&
+               (type.Length == 1 || type[1] == '_');
     }
 
     private static int? ReadInteger(JsonElement element, string propertyName)
