@@ -483,7 +483,7 @@ if (IsRouteDistanceQuestion(spokenText))
                         BuildShipStatusResponses(
                             shipStatus,
                             currentShipLoadout,
-                            asksAboutModules(spokenText));
+                            AsksAboutModules(spokenText));
                     string statusResponse = string.Join(" ", statusResponses);
 
                     Console.WriteLine($"VENOM: {statusResponse}");
@@ -722,13 +722,13 @@ if (IsRouteDistanceQuestion(spokenText))
                     return;
                 }
 
-                string acknowledgement2 = GetSpokenAcknowledgement(command);
+                string commandAcknowledgement = GetSpokenAcknowledgement(command);
 
-                Console.WriteLine($"VENOM: {acknowledgement2}");
+                Console.WriteLine($"VENOM: {commandAcknowledgement}");
 
                 await ExecuteAiCommandAsync(command);
                 await speechOutput.SpeakCommandAcknowledgementAsync(
-                    acknowledgement2);
+                    commandAcknowledgement);
             }
         }
 
@@ -1657,7 +1657,7 @@ if (IsRouteDistanceQuestion(spokenText))
         return responses;
     }
 
-    private static bool asksAboutModules(string text)
+    private static bool AsksAboutModules(string text)
     {
         string lower = text.ToLowerInvariant();
         return new[]
