@@ -221,7 +221,7 @@ public sealed class DefenseAutomationService : IDisposable
                 else if (heatModule.StartsWith("READY") && DateTimeOffset.UtcNow - _lastHeat < TimeSpan.FromSeconds(15)) _heatStatus = "COOLDOWN · waiting for heat to settle";
             }
             // Diagnostic log at most once every 5 seconds.
-            if (DateTimeOffset.UtcNow - _lastDiagnosticLog >= TimeSpan.FromSeconds(5)) { Console.WriteLine($"VENOM DEFENSE: HUD shields={km(reading.Shields)}, hull={km(reading.Hull)}, heat={km(reading.Heat)}; " + $"reader=[{reading.Status}; {reading.Diagnostics ?? "no OCR details"}]; " + $"auto shields={(_shieldsOn ? "ON" : "OFF")} threshold<{_settings.AutoShieldThreshold}% " + $"low samples={_shieldBelowThresholdSamples}/2 armed={_shieldArmed} shield-state={(ship.ShieldsUp ? "UP" : "DOWN")} " + $"module=[{shieldModule}]; flight-state={(ship.Supercruise ? "SUPERCRUISE" : ship.SilentRunning ? "SILENT RUNNING" : "NORMAL")}"); _lastDiagnosticLog = DateTimeOffset.UtcNow; }
+            if (DateTimeOffset.UtcNow - _lastDiagnosticLog >= TimeSpan.FromSeconds(5)) { Console.WriteLine($"VENOM DEFENSE: HUD shields={FormatPercent(reading.Shields)}, hull={FormatPercent(reading.Hull)}, heat={FormatPercent(reading.Heat)}; " + $"reader=[{reading.Status}; {reading.Diagnostics ?? "no OCR details"}]; " + $"auto shields={(_shieldsOn ? "ON" : "OFF")} threshold<{_settings.AutoShieldThreshold}% " + $"low samples={_shieldBelowThresholdSamples}/2 armed={_shieldArmed} shield-state={(ship.ShieldsUp ? "UP" : "DOWN")} " + $"module=[{shieldModule}]; flight-state={(ship.Supercruise ? "SUPERCRUISE" : ship.SilentRunning ? "SILENT RUNNING" : "NORMAL")}"); _lastDiagnosticLog = DateTimeOffset.UtcNow; }
             // The previous values are stored only after all decisions, so the chaff comparison
             // above always sees the prior sample rather than this one.
             if (reading.Shields is not null) { _lastShields = reading.Shields; _lastShieldReading = reading.CapturedAt; }
@@ -340,7 +340,7 @@ public sealed class DefenseAutomationService : IDisposable
         { if (defense == AutomaticDefense.Chaff) Announce("Auto chaff uses detected shield or hull damage, rather than a percentage threshold."); else if (SetThreshold(defense, percentage.Value) && Regex.IsMatch(text, @"\b(?:on|enable|activate|start)\b", RegexOptions.IgnoreCase)) SetEnabled(defense, true); return true; }
         if (Regex.IsMatch(text, @"\b(?:on|enable|activate|start)\b", RegexOptions.IgnoreCase)) { SetEnabled(defense, true); return true; }
         if (Regex.IsMatch(text, @"\b(?:status|settings|what|tell)\b", RegexOptions.IgnoreCase))
-        { var s = Snapshot; bool enabled = defense switch { AutomaticDefense.Shields => s.ShieldsOn, AutomaticDefense.Chaff => s.ChaffOn, _ => s.HeatSinkOn }; Announce($"Auto {Name(defense)} is {(enabled ? "on" : "off")}." + (defense switch { AutomaticDefense.Shields => $" Shield threshold {s.ShieldThreshold} percent.", AutomaticDefense.HeatSink => $" Heat threshold {s.HeatThreshold} percent.", _ => " It responds to a detected loss of shield or hull percentage." })); return true; }
+        { var snapshot = Snapshot; bool enabled = defense switch { AutomaticDefense.Shields => snapshot.ShieldsOn, AutomaticDefense.Chaff => snapshot.ChaffOn, _ => snapshot.HeatSinkOn }; Announce($"Auto {Name(defense)} is {(enabled ? "on" : "off")}." + (defense switch { AutomaticDefense.Shields => $" Shield threshold {snapshot.ShieldThreshold} percent.", AutomaticDefense.HeatSink => $" Heat threshold {snapshot.HeatThreshold} percent.", _ => " It responds to a detected loss of shield or hull percentage." })); return true; }
         Announce($"Say auto {Name(defense)} on or off, or set its threshold in percent."); return true;
     }
     private static int? SpokenPercentage(string text)
@@ -366,5 +366,5 @@ public sealed class DefenseAutomationService : IDisposable
     }
     private static string Name(AutomaticDefense defense) => defense switch { AutomaticDefense.Shields => "shields", AutomaticDefense.Chaff => "chaff", _ => "heat sink" };
     public void Dispose() { Stop(); _hud.Dispose(); }
-    internal static string km(double? value) => value is { } v ? $"{v:0}%" : "unreadable";
+    internal static string FormatPercent(double? value) => value is { } v ? $"{v:0}%" : "unreadable";
 }

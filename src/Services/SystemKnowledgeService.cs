@@ -109,8 +109,8 @@ public sealed class SystemKnowledgeService
 
                 // Claims there is no scoopable star only when at least one star scan exists; with
                 // no star scans it returns null.
-                bool noStarScan = scans.Any(IsStarScan);
-                return noStarScan
+                bool hasStarScan = scans.Any(IsStarScan);
+                return hasStarScan
                     ? $"Your recorded scans don't show a scoopable star in {record.Name}. " +
                       "The local scan data may not cover the whole system."
                     : null;
@@ -155,11 +155,11 @@ public sealed class SystemKnowledgeService
 
             int observationCount = record.Observations.Count;
             int scanCount = scans.Count;
-            int? bodyCount2 = ReadBodyCount(record);
+            int? reportedBodyCount = ReadBodyCount(record);
             string scanSummary = scanCount > 0
                 ? $" I have detailed data for {scanCount} scanned bodies"
                 : " I don't have detailed body scans yet";
-            string bodySummary = bodyCount2 is int reported
+            string bodySummary = reportedBodyCount is int reported
                 ? $"; Elite reported {reported} bodies"
                 : "";
             // Falls back to StarType when a star has no BodyName. Duplicates are removed and at
