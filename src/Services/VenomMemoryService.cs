@@ -175,12 +175,12 @@ public sealed class VenomMemoryService
             var scored = _memories.Select(memory =>
             {
                 // Each distinct memory term counts once, so a word repeated in a fact scores 1.
-                var memoryTerms = Regex.Matches(memory.Fact.ToLowerInvariant(), "[a-z0-9']{3,}")
+                var sharedTermCount = Regex.Matches(memory.Fact.ToLowerInvariant(), "[a-z0-9']{3,}")
                     .Select(match => match.Value)
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .Count(terms.Contains);
                 var isPreference = PreferenceMarkers.Any(marker => memory.Fact.Contains(marker, StringComparison.OrdinalIgnoreCase));
-                return (Memory: memory, Score: memoryTerms, IsPreference: isPreference);
+                return (Memory: memory, Score: sharedTermCount, IsPreference: isPreference);
             }).ToList();
 
             // Takes at most 8 matches, highest score first, with ties going to the newest.
