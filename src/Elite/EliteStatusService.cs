@@ -180,7 +180,7 @@ public class EliteStatusService
         {
             // Rename state is reset for each file, so a rename only applies to a ship event in the
             // same journal file.
-            string? manualName = null, manualId = null;
+            string? manualName = null, manualIdent = null;
             long? manualShipId = null;
             var hasManualName = false;
 
@@ -200,7 +200,7 @@ public class EliteStatusService
                         hasManualName = true;
                         manualShipId = ReadLong(root, "ShipID");
                         manualName = ReadString(root, "UserShipName");
-                        manualId = ReadString(root, "UserShipId");
+                        manualIdent = ReadString(root, "UserShipId");
                     }
 
                     if (eventName is not ("Loadout" or "LoadGame")) continue;
@@ -218,7 +218,7 @@ public class EliteStatusService
                         shipType,
                         ReadString(root, "Ship_Localised"),
                         useManual ? manualName : ReadString(root, "ShipName"),
-                        useManual ? manualId : ReadString(root, "ShipIdent"),
+                        useManual ? manualIdent : ReadString(root, "ShipIdent"),
                         shipId);
                 }
                 catch (JsonException)
@@ -303,13 +303,13 @@ public class EliteStatusService
     /// </summary>
     private static string HumanizeModuleSymbol(string value)
     {
-        var base_ = value;
+        var name = value;
         foreach (var prefix in new[] { "int_", "hpt_" })
         {
-            if (base_.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) { base_ = base_[prefix.Length..]; break; }
+            if (name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) { name = name[prefix.Length..]; break; }
         }
 
-        return string.Join(' ', base_.Split('_', StringSplitOptions.RemoveEmptyEntries)
+        return string.Join(' ', name.Split('_', StringSplitOptions.RemoveEmptyEntries)
             .Select(part => part.Length == 0 ? part : char.ToUpperInvariant(part[0]) + part[1..]));
     }
 
@@ -440,7 +440,6 @@ public class EliteStatusService
             // When Fuel is absent, the default element is not an object, so both fuel readings
             // come back null.
             var fuelElement = root.TryGetProperty("Fuel", out var fuel) ? fuel : default;
-            var powerDistribution = ReadPowerDistribution(root);
 
             return new EliteStatus
             {
@@ -452,7 +451,7 @@ public class EliteStatusService
                 Credits = ReadLong(root, "Balance"),
                 LegalState = ReadString(root, "LegalState"),
                 BodyName = ReadString(root, "BodyName"),
-                PowerDistribution = powerDistribution,
+                PowerDistribution = ReadPowerDistribution(root),
             };
         }
         catch (IOException)
@@ -474,7 +473,7 @@ public class EliteStatusService
         // Each raw pip value is halved; for example, 8 becomes 4. A non-numeric entry becomes NaN,
         // which rejects the whole distribution.
         static double Pip(JsonElement value)
-            => value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var pips) ? pips / 2 : double.NaN;
+            => value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var halfPips) ? halfPips / 2 : double.NaN;
 
         var values = pips.EnumerateArray().Take(3).Select(Pip).ToArray();
         return values.Any(double.IsNaN) ? null : new ElitePowerDistribution(values[0], values[1], values[2]);
