@@ -100,10 +100,9 @@ public sealed class GalaxyDataService : IDisposable
             .OrderBy(body => Number(body, "distanceToArrival") ?? double.MaxValue)
             .Take(3)
             .ToList();
-        var allBodies = bodies.EnumerateArray().ToList();
         if (planets.Count == 0)
         {
-            return $"I found {allBodies.Count} bodies in {displaySystem}, but no planet entries.";
+            return $"I found {bodies.GetArrayLength()} bodies in {displaySystem}, but no planet entries.";
         }
         var parts = planets.Select(body =>
         {
@@ -259,10 +258,10 @@ public sealed class GalaxyDataService : IDisposable
         var direction = sellToStation ? "imports" : "exports";
         // The commodity is reduced to lowercase letters and digits for the URL path, so "Liquid
         // Oxygen" becomes "liquidoxygen". The readable name is kept for the reply.
-        var commodityName = Uri.EscapeDataString(new string(commodity.ToLowerInvariant()
+        var commoditySlug = Uri.EscapeDataString(new string(commodity.ToLowerInvariant()
             .Where(char.IsLetterOrDigit)
             .ToArray()));
-        using var document = await GetJsonAsync($"{Ardent}/system/name/{originSystem}/commodity/name/{commodityName}/nearby/{direction}?maxDistance=100&maxDaysAgo=30");
+        using var document = await GetJsonAsync($"{Ardent}/system/name/{originSystem}/commodity/name/{commoditySlug}/nearby/{direction}?maxDistance=100&maxDaysAgo=30");
         var listings = DataArray(document.RootElement);
         if (listings.ValueKind != JsonValueKind.Array || listings.GetArrayLength() == 0)
         {

@@ -178,17 +178,17 @@ public class VenomAiService
     {
         // Requiring the tool choice makes every call run a web search rather than answer from the
         // model alone.
-        var command = new CreateResponseOptions
+        var options = new CreateResponseOptions
         {
             Model = "gpt-4.1-mini",
             Tools = { ResponseTool.CreateWebSearchTool() },
             ToolChoice = ResponseToolChoice.CreateRequiredChoice()
         };
-        command.InputItems.Add(ResponseItem.CreateDeveloperMessageItem(
+        options.InputItems.Add(ResponseItem.CreateDeveloperMessageItem(
             "Answer the user's factual question using web search. Keep the spoken answer to one or two concise sentences, ideally under 35 words. Give only the useful facts or direct response. Never name, cite, or read out websites, publishers, source titles, or URLs; the application handles source details separately. Be clear if sources disagree or you cannot verify the answer. Do not invent facts."));
-        command.InputItems.Add(ResponseItem.CreateUserMessageItem(query));
+        options.InputItems.Add(ResponseItem.CreateUserMessageItem(query));
 
-        var response = await _client.CreateResponseAsync(command);
+        var response = await _client.CreateResponseAsync(options);
         string answer = response.Value.GetOutputText().Trim();
         var sources = new List<WebSearchSource>();
         foreach (var item in response.Value.OutputItems)

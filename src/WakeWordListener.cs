@@ -226,8 +226,8 @@ public sealed class WakeWordListener
                 var text = args.Result.Text.Trim();
 
                 // While listening: the bare name, stop, exit or any chat-mode phrase is accepted.
-                // While paused: only the start phrase, or a chat-mode phrase whose state reports
-                // unmuted. Other grammars still match but are dropped here.
+                // While paused: only the start phrase, or a chat-mode phrase that turns chat on.
+                // Other grammars still match but are dropped here.
                 var isExpectedPhrase =
                     isListening()
                         ? text.Equals(
@@ -246,7 +246,7 @@ public sealed class WakeWordListener
                           ConversationModeCommands.TryGetState(
                               text,
                               _aiName,
-                              out var unmuted) && unmuted;
+                              out var chatEnabled) && chatEnabled;
 
                 if (!isExpectedPhrase)
                 {
