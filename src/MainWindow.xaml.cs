@@ -80,9 +80,9 @@ public partial class MainWindow : Window
         UiLogWriter.MessageWritten += OnLogMessage;
         Loaded += async (_, _) =>
         {
-            // The app only proceeds once terms version "1.0" is recorded. Declining, or failing to
-            // persist the acceptance, shuts the app down before the runtime starts.
-            if (!string.Equals(_settings.AcceptedTermsVersion, "1.0", StringComparison.Ordinal))
+            // The app only proceeds once the current terms version is recorded. Declining, or
+            // failing to persist the acceptance, shuts the app down before the runtime starts.
+            if (!string.Equals(_settings.AcceptedTermsVersion, TermsOfUse.Version, StringComparison.Ordinal))
             {
                 bool accepted = new TermsAcceptanceWindow { Owner = this }.ShowDialog() == true;
                 if (!accepted)
@@ -91,7 +91,7 @@ public partial class MainWindow : Window
                     return;
                 }
 
-                _settings.AcceptedTermsVersion = "1.0";
+                _settings.AcceptedTermsVersion = TermsOfUse.Version;
                 _settings.TermsAcceptedAtUtc = DateTimeOffset.UtcNow;
                 try { _settings.Save(); }
                 catch (Exception ex)
@@ -124,21 +124,21 @@ public partial class MainWindow : Window
         }
 
         TrackRecentIntel(message);
-        const string chatMessage = "VENOM CHAT MODE ON";
-        const string standMessage = "VENOM CHAT MODE OFF";
+        const string chatOnMessage = "VENOM CHAT MODE ON";
+        const string chatOffMessage = "VENOM CHAT MODE OFF";
         const string pauseMessage = "Listening paused";
         const string resumeMessage = "Listening resumed";
 
         // The chat and pause checks come before the standby and wake-word checks. _voicePaused
         // keeps later "Waiting for the wake word" or "Wake word detected" messages from
         // overwriting PAUSED until "Listening resumed" arrives.
-        if (message.Contains(chatMessage, StringComparison.OrdinalIgnoreCase))
+        if (message.Contains(chatOnMessage, StringComparison.OrdinalIgnoreCase))
         {
             RuntimeLabel.Text = "CHAT MODE";
             RuntimeLabel.ToolTip = $"Continuous chat is active. Say '{_memoryService.AiName}, chat off' when finished. Chat may use more service credits.";
             RuntimeDot.Fill = System.Windows.Media.Brushes.Goldenrod;
         }
-        else if (message.Contains(standMessage, StringComparison.OrdinalIgnoreCase))
+        else if (message.Contains(chatOffMessage, StringComparison.OrdinalIgnoreCase))
         {
             RuntimeLabel.Text = "STANDING BY";
             RuntimeLabel.ToolTip = $"Say '{_memoryService.AiName}' to issue a command.";
@@ -529,8 +529,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void WakeSensitivitySlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
     {
-        float threshold = (float)(e.NewValue / 100.0);
-        _settings.WakeWordConfidenceThreshold = threshold;
+        _settings.WakeWordConfidenceThreshold = (float)(e.NewValue / 100.0);
         WakeSensitivityValue.Text = $"{e.NewValue:0}%";
         _wakeSensitivityDirty = true;
         _wakeSensitivitySaveTimer.Stop();
