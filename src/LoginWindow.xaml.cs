@@ -129,7 +129,7 @@ public partial class LoginWindow : Window
         }
     }
 
-    private void WebsiteOrSignUp_Click(
+    private void ModeToggle_Click(
         object sender,
         RoutedEventArgs e)
     {
@@ -206,7 +206,7 @@ public partial class LoginWindow : Window
                 ? "Create account"
                 : "Sign in";
 
-        WebsiteButton.Content =
+        ModeToggleButton.Content =
             signUp
                 ? "Back to sign in"
                 : "Create an account";
@@ -249,7 +249,7 @@ public partial class LoginWindow : Window
         _busy = busy;
         SubmitButton.IsEnabled = !busy;
         GoogleButton.IsEnabled = !busy;
-        WebsiteButton.IsEnabled = !busy;
+        ModeToggleButton.IsEnabled = !busy;
         EmailBox.IsEnabled = !busy;
         PasswordBox.IsEnabled = !busy;
         ConfirmPasswordBox.IsEnabled = !busy;

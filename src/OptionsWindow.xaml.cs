@@ -64,8 +64,8 @@ public partial class OptionsWindow : Window
 
         // ShowDialog returns false or null when the dialog is dismissed; only an explicit true
         // clears.
-        var cleared = confirmation.ShowDialog() == true;
-        if (!cleared)
+        var confirmed = confirmation.ShowDialog() == true;
+        if (!confirmed)
             return;
 
         await _clearVoiceLibrary();
